@@ -58,11 +58,9 @@ namespace SensorHub.Noise
             {
                 string valueString = datavalue.Substring(i * 8, 4);
                 string devFrequency = datavalue.Substring(i * 8 + 4, 4);
-                this.DataList.Add((int.Parse(
-                    valueString.Substring(0, 2) + valueString.Substring(2, 2),
-                    System.Globalization.NumberStyles.HexNumber)) * 0.0153);
-                this.DataList.Add(int.Parse(
-                   devFrequency.Substring(0, 2) + devFrequency.Substring(2, 2),
+                this.DataList.Add(int.Parse(valueString,
+                    System.Globalization.NumberStyles.HexNumber) * 0.0153);
+                this.DataList.Add(int.Parse(devFrequency,
                     System.Globalization.NumberStyles.HexNumber));
             }
         }
@@ -167,14 +165,14 @@ namespace SensorHub.Noise
                 if (tempTag != null && tempTag is RSRPTag)
                 {
                     RSRPTag tempRSRP = (RSRPTag)tempTag;
-                    RSRPValue = (int)tempRSRP.RSRP;
+                    RSRPValue = tempRSRP.RSRP;
                     continue;
                 }
                 //SNR
                 if (tempTag != null && tempTag is SNRTag)
                 {
                     SNRTag tempSNR = (SNRTag)tempTag;
-                    SNRValue = (int)tempSNR.SNR;
+                    SNRValue = tempSNR.SNR;
                     continue;
                 }
                 //systemTime
@@ -231,7 +229,7 @@ namespace SensorHub.Noise
 
             //心跳包 or 设备控制 响应下行
             byte[] pduByte = new byte[2];
-            pduByte[0] = Common.getRespOperType(opeType, fre == "433" ? true : false);
+            pduByte[0] = Common.getRespOperType(opeType, fre == "433");
             pduByte[1] = 0x82;
             Common.sendConfig(session, devCode, devCheckCode, fre, pduByte);
 
