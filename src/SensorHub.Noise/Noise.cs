@@ -134,9 +134,7 @@ namespace SensorHub.Noise
                             for (int i = 0; i < noiseTagHandler.DataList.Count / 2; i++)
                             {
                                 DateTime temP = dateTime.AddMinutes(i * noiseTagHandler.Interval);
-                                string uptime = temP.ToString("yyyy")
-                                    + temP.ToString("MM") + temP.ToString("dd")
-                                    + temP.ToString("HH") + temP.ToString("mm") + temP.ToString("ss");
+                                string uptime = temP.ToString("yyyyMMddHHmmss");
                                 datas.Add(new NoiseDatasJson(uptime,
                                     (double)noiseTagHandler.DataList[i * 2], (int)noiseTagHandler.DataList[i * 2 + 1]));
                             }
