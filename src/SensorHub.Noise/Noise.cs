@@ -45,16 +45,16 @@ namespace SensorHub.Noise
         {
             UploadTag uTag = tag as UploadTag;
             this.Interval = uTag.CollectInter;
-            this.CollecTime = uTag.CollectTime;
+            this.CollectTime = uTag.CollectTime;
             int len = uTag.Len;
             string datavalue = uTag.DataValue;
             session.Logger.Info("噪声数据上传TAG：oid：" + uTag.Oid
                 + " 采集间隔: " + this.Interval + "采集时间："
-                + this.CollecTime + "上传数值：" + datavalue);
+                + this.CollectTime + "上传数值：" + datavalue);
             this.DataList = new List<Object>();
             int available = datavalue == null ? 0 : datavalue.Length / 8;
-            int h = Math.Min(len / 4, available);
-            for (int i = 0; i < h; i++)
+            int count = Math.Min(len / 4, available);
+            for (int i = 0; i < count; i++)
             {
                 string valueString = datavalue.Substring(i * 8, 4);
                 string devFrequency = datavalue.Substring(i * 8 + 4, 4);
@@ -130,11 +130,11 @@ namespace SensorHub.Noise
                             //根据Type做出不同的解释
                             NoiseTagHandler noiseTagHandler = new NoiseTagHandler();
                             noiseTagHandler.resolve(tempTag, session);
-                            DateTime dateTime = Convert.ToDateTime(cellCollectDate + " " + noiseTagHandler.CollecTime);
+                            DateTime dateTime = Convert.ToDateTime(cellCollectDate + " " + noiseTagHandler.CollectTime);
                             for (int i = 0; i < noiseTagHandler.DataList.Count / 2; i++)
                             {
-                                DateTime temP = dateTime.AddMinutes(i * noiseTagHandler.Interval);
-                                string uptime = temP.ToString("yyyyMMddHHmmss");
+                                DateTime readingTime = dateTime.AddMinutes(i * noiseTagHandler.Interval);
+                                string uptime = readingTime.ToString("yyyyMMddHHmmss");
                                 datas.Add(new NoiseDatasJson(uptime,
                                     (double)noiseTagHandler.DataList[i * 2], (int)noiseTagHandler.DataList[i * 2 + 1]));
                             }

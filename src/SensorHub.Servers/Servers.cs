@@ -128,7 +128,7 @@ namespace SensorHub.Servers.Commands
     public abstract class TagHandler
     {
         public int Interval { get; set; }
-        public string CollecTime { get; set; }
+        public string CollectTime { get; set; }
         public List<Object> DataList { get; set; }
         public abstract bool isThisTag(Tag tag);
         public abstract void resolve(Tag tag, RaldezaSession session);
